@@ -3,13 +3,15 @@ using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace SecureSessionHelper.Tests;
 
 /// <summary>
-/// Starts the bundled helper as the browser starts it, with a HOME and TMPDIR of its own, and
-/// speaks the native messaging protocol with it: replies and unsolicited events are read apart.
+/// Starts the bundled helper as the browser starts it, with a HOME and TMPDIR of its own, the
+/// stand-in browsers registered and stubs/ on PATH, and speaks the native messaging protocol with
+/// it: replies and unsolicited events are read apart.
 /// </summary>
 sealed class Host : IDisposable
 {
@@ -20,7 +22,7 @@ sealed class Host : IDisposable
     readonly Process process;
     readonly BlockingCollection<JsonObject> replies = new(), events = new();
 
-    public Host()
+    public Host(bool browsers = true)
     {
         var dir = Directory.CreateTempSubdirectory("secure-session-test-").FullName;
         Home = Directory.CreateDirectory(Path.Combine(dir, "home")).FullName;
@@ -32,9 +34,18 @@ sealed class Host : IDisposable
         };
         start.Environment["HOME"] = Home;
         start.Environment["TMPDIR"] = Temp;
+        start.Environment["PATH"] = Path.Combine(Root, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
+        if (browsers)
+        {
+            var register = new ProcessStartInfo(Path.Combine(Root, "stubs/register-browsers"));
+            register.Environment["HOME"] = Home;
+            Process.Start(register)!.WaitForExit();
+        }
         process = Process.Start(start)!;
         new Thread(ReadMessages) { IsBackground = true }.Start();
     }
+
+    public string Base => Path.Combine(Home, ".local/share/SecureSessionLauncher");
 
     /// <summary>Sends one message and returns the next reply.</summary>
     public JsonObject Send(object message)
@@ -60,6 +71,43 @@ sealed class Host : IDisposable
 
     public bool Exits() => process.WaitForExit(10_000);
 
+    public string[] Sessions() => Send(new { action = "list" })["sessions"]!.AsArray().Select(id => (string)id!).ToArray();
+
+    /// <summary>The stand-in browsers on this host's folders, by pid, their helpers left out.</summary>
+    public Dictionary<int, string> Browsers()
+    {
+        var found = new Dictionary<int, string>();
+        foreach (var dir in Directory.GetDirectories("/proc"))
+        {
+            if (!int.TryParse(Path.GetFileName(dir), out var pid)) continue;
+            string command;
+            try { command = File.ReadAllText(Path.Combine(dir, "cmdline")).TrimEnd('\0').Replace('\0', ' '); }
+            catch (IOException) { continue; }
+            if (Regex.IsMatch(command, @"^\S*/(chrome|msedge)\.exe ") && !command.Contains("--type=")
+                && (command.Contains(Home) || command.Contains(Temp)))
+                found[pid] = command;
+        }
+        return found;
+    }
+
+    /// <summary>Starts a stand-in browser as a user does, and waits until it holds its lockfile.</summary>
+    public void StartBrowser(string exe, string userDataDir, string url)
+    {
+        Process.Start(Path.Combine(Root, "stubs/bin", exe), new[] { "--user-data-dir=" + userDataDir, url }).Dispose();
+        Until(() => File.Exists(Path.Combine(userDataDir.Replace('\\', '/'), "lockfile")));
+        Thread.Sleep(200);
+    }
+
+    public static void Until(Func<bool> condition)
+    {
+        var end = DateTime.UtcNow + Timeout;
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < end, "timed out");
+            Thread.Sleep(100);
+        }
+    }
+
     void ReadMessages()
     {
         var stdout = process.StandardOutput.BaseStream;
@@ -83,13 +131,22 @@ sealed class Host : IDisposable
             process.StandardInput.Close();
             if (!process.WaitForExit(10_000)) process.Kill(true);
         }
-        try { Directory.Delete(Path.GetDirectoryName(Home)!, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+        // Every browser left on this host's folders is asked to close (SIGTERM), so that none
+        // keeps an immutable lockfile.
+        foreach (var pid in Browsers().Keys)
+            Process.Start("kill", pid.ToString())!.WaitForExit();
+        try
+        {
+            Until(() => Browsers().Count == 0);
+            Directory.Delete(Path.GetDirectoryName(Home)!, true);
+        }
+        catch (Exception) { }
     }
 
     static string FindRoot()
     {
         var dir = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(dir, "src", "SecureSessionHelper.csproj")))
+        while (!File.Exists(Path.Combine(dir, "src/SecureSessionHelper.csproj")))
             dir = Path.GetDirectoryName(dir) ?? throw new InvalidOperationException("the project's root was not found");
         return dir;
     }
