@@ -60,6 +60,12 @@ sealed class Host : IDisposable
         return reply!;
     }
 
+    public JsonObject Event()
+    {
+        Assert.True(events.TryTake(out var message, Timeout), "no event");
+        return message!;
+    }
+
     /// <summary>Writes one frame: the length in native byte order, then the body.</summary>
     public void Write(byte[] body, int? length = null)
     {
