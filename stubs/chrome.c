@@ -121,7 +121,7 @@ int main(int argc, char **argv)
     for (int i = 1; i < argc; i++)
         if (strncmp(argv[i], option, strlen(option)) == 0)
             strncpy(dir, argv[i] + strlen(option), sizeof dir - 1);
-    if (!dir[0] || argc < 2) return 2;
+    if (!dir[0]) return 2;
     for (char *p = dir; *p; p++)
         if (*p == '\\') *p = '/';
 
