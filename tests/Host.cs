@@ -101,6 +101,7 @@ sealed class Host : IDisposable
     {
         Process.Start(Path.Combine(Root, "stubs/bin", exe), new[] { "--user-data-dir=" + userDataDir, url }).Dispose();
         Until(() => File.Exists(Path.Combine(userDataDir.Replace('\\', '/'), "lockfile")));
+        // The immutable attribute is set just after the file is created.
         Thread.Sleep(200);
     }
 
