@@ -221,8 +221,8 @@ internal static class SecureSessionHelper
                 + " " + session + " " + browser + " " + waitFor + " " + Quote(chosen);
             // The child outlives this request and records its own browser pid; the host replies
             // without waiting for it.
-            var p = Process.Start(self);
-            Log("host.log", "open " + session + " " + browser + " " + uri.AbsoluteUri + " pid " + p.Id);
+            using (var p = Process.Start(self))
+                Log("host.log", "open " + session + " " + browser + " " + uri.AbsoluteUri + " pid " + p.Id);
             return new Dictionary<string, object> { { "ok", true }, { "session", session }, { "mode", "persistent" } };
         }
 
@@ -380,7 +380,9 @@ internal static class SecureSessionHelper
         {
             using (var searcher = new System.Management.ManagementObjectSearcher(
                 "SELECT ProcessId, CommandLine FROM Win32_Process WHERE Name = 'chrome.exe' OR Name = 'msedge.exe'"))
-            foreach (System.Management.ManagementObject proc in searcher.Get())
+            using (var results = searcher.Get())
+            foreach (System.Management.ManagementObject proc in results)
+            using (proc)
             {
                 var cmd = proc["CommandLine"] as string;
                 // Browser helper processes (renderer, GPU and the like) carry "--type="; skipping

@@ -55,7 +55,7 @@ namespace System.Management
         public void Dispose() { }
     }
 
-    public class ManagementObject
+    public class ManagementObject : IDisposable
     {
         private readonly uint processId;
         private readonly string commandLine;
@@ -75,5 +75,7 @@ namespace System.Management
                 throw new ArgumentException("Not found", "property");
             }
         }
+
+        public void Dispose() { }
     }
 }
