@@ -264,6 +264,29 @@ internal static class SecureSessionHelper
 
     private class Session { public int pid; public string dir; public string portal; public string session; public string started; public bool temp; }
 
+    // Held while a process reads or rewrites the sessions or the reserved-profiles file, which
+    // every host and isolated child shares: two rewrites at once would lose a record, and on
+    // Windows an access fails while another process has the file open. The monitor keeps out this
+    // process's other threads, the byte lock on the lock file the other processes.
+    private sealed class SharedFilesLock : IDisposable
+    {
+        private static readonly object Gate = new object();
+        private readonly FileStream file;
+
+        public SharedFilesLock()
+        {
+            Monitor.Enter(Gate);
+            file = new FileStream(Path.Combine(Base, "shared-files.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+            while (true)
+            {
+                try { file.Lock(0, 1); return; }
+                catch (IOException) { Thread.Sleep(50); }
+            }
+        }
+
+        public void Dispose() { file.Dispose(); Monitor.Exit(Gate); }
+    }
+
     private static List<Session> ReadSessions()
     {
         // A missing or unreadable file, as on first run, reads as an empty list.
@@ -364,6 +387,7 @@ internal static class SecureSessionHelper
         }
 
         var session = Guid.NewGuid().ToString("N").Substring(0, 12);
+        using var held = new SharedFilesLock();
         // Drops dead records and any earlier record for the same pid, so adopting one window twice
         // leaves a single record.
         var list = ReadSessions().Where(s => Alive(s.pid) && s.pid != pid).ToList();
@@ -467,6 +491,7 @@ internal static class SecureSessionHelper
         object t;
         // Keys are lower-cased so different spellings of one Windows path find the same entry; an
         // expired time counts as not reserved.
+        using var held = new SharedFilesLock();
         return ReadReserved().TryGetValue(dir.ToLowerInvariant(), out t) &&
             DateTime.UtcNow < DateTime.Parse(Convert.ToString(t)).ToUniversalTime();
     }
@@ -477,6 +502,7 @@ internal static class SecureSessionHelper
     {
         // Expired entries are dropped on every write so the file stays small. The 3-minute
         // lifetime equals Adopt's longest wait.
+        using var held = new SharedFilesLock();
         var r = ReadReserved().Where(kv => DateTime.UtcNow < DateTime.Parse(Convert.ToString(kv.Value)).ToUniversalTime())
             .ToDictionary(kv => kv.Key, kv => kv.Value);
         r[dir.ToLowerInvariant()] = DateTime.UtcNow.AddMinutes(3).ToString("o");
@@ -485,6 +511,7 @@ internal static class SecureSessionHelper
 
     private static void Unreserve(string dir)
     {
+        using var held = new SharedFilesLock();
         var r = ReadReserved();
         // The file is rewritten only when an entry was actually removed.
         if (r.Remove(dir.ToLowerInvariant()))
@@ -493,6 +520,7 @@ internal static class SecureSessionHelper
 
     private static object ListSessions()
     {
+        using var held = new SharedFilesLock();
         var ids = ReadSessions().Where(s => Alive(s.pid) && !string.IsNullOrEmpty(s.session)).Select(s => s.session).ToList<object>();
         return new Dictionary<string, object> { { "ok", true }, { "sessions", ids } };
     }
@@ -519,6 +547,7 @@ internal static class SecureSessionHelper
 
     private static object Close(Func<Session, bool> which, string label)
     {
+        using var held = new SharedFilesLock();
         var list = ReadSessions();
         var mine = list.Where(which).ToList();
         int closed = 0, forced = 0;
@@ -623,6 +652,7 @@ internal static class SecureSessionHelper
                     last = pid;
                     // The file is re-read on each change, so records written by other processes
                     // are seen.
+                    using var held = new SharedFilesLock();
                     var hit = ReadSessions().FirstOrDefault(x => x.pid == (int)pid && !string.IsNullOrEmpty(x.session));
                     if (hit != null)
                     {
@@ -703,8 +733,6 @@ internal static class SecureSessionHelper
             return 1;
         }
 
-        // Releases the host's reservation for this folder.
-        Unreserve(dir);
         Directory.CreateDirectory(dir);
         // The pool keeps each profile's settings between sessions; the sign-in state is
         // removed so every new window starts signed out.
@@ -730,6 +758,10 @@ internal static class SecureSessionHelper
         // Replaced by the reopened window's pid below, because RecordIsolated keeps one record per
         // profile folder.
         RecordIsolated(first.Id, dir, portal, session);
+        // Releases the host's reservation for this folder once the browser holds its lockfile (or
+        // has ended), so that an open arriving meanwhile picks another slot.
+        for (int wait = 0; wait < 60 && Alive(first.Id) && !InUse(dir); wait++) Thread.Sleep(500);
+        Unreserve(dir);
 
         // The child exits here while the browser keeps running.
         if (!prepare) return 0;   // the extension takes it from here
@@ -749,7 +781,9 @@ internal static class SecureSessionHelper
         }
         Thread.Sleep(2000);
         // Close the preparing window (gracefully, then forced if it lingers) so the profile
-        // releases its lock, and start exactly one replacement window.
+        // releases its lock, and start exactly one replacement window. The folder is reserved
+        // again until that window holds the lockfile.
+        Reserve(dir);
         RunHidden("taskkill", "/PID " + first.Id);
         // 20 waits of 500 ms allow about 10 s before the tree is forced closed, so the profile is
         // free for the replacement window.
@@ -757,11 +791,14 @@ internal static class SecureSessionHelper
         if (Alive(first.Id)) RunHidden("taskkill", "/PID " + first.Id + " /T /F");
         first = Process.Start(new ProcessStartInfo(browserPath, common + Quote(target)) { UseShellExecute = false });
         RecordIsolated(first.Id, dir, portal, session);
+        for (int wait = 0; wait < 60 && Alive(first.Id) && !InUse(dir); wait++) Thread.Sleep(500);
+        Unreserve(dir);
         Log("isolated.log", "USO extension installed; reopened " + target + " pid " + first.Id);
         return 0;
     }
     private static void RecordIsolated(int pid, string dir, string portal, string session)
     {
+        using var held = new SharedFilesLock();
         // Drops dead records and any earlier record for the same folder, compared as exact text.
         var list = ReadSessions().Where(s => Alive(s.pid) && s.dir != dir).ToList();
         // The owning portal and this session's id travel in the record so several windows

@@ -1,9 +1,9 @@
 /*
  * Stand-in for the browsers (chrome.exe and msedge.exe, the same program built twice) that the
  * helper starts on Linux, where neither Windows browser runs. It is not a browser: it takes
- * --user-data-dir=DIR and the URL (its last argument), creates DIR and DIR/lockfile and holds the
- * lockfile as Windows holds an open browser's lockfile, by the immutable attribute, so that the
- * file cannot be deleted while it runs. With DISPLAY set it shows a window titled with the URL,
+ * --user-data-dir=DIR and the URL (its last argument) and, after half a second of starting up as a
+ * browser does, creates DIR and DIR/lockfile and holds the lockfile as Windows holds an open
+ * browser's lockfile, by the immutable attribute, so that the file cannot be deleted while it runs. With DISPLAY set it shows a window titled with the URL,
  * with _NET_WM_PID, that takes the input focus once mapped; without it, it only waits.
  *
  * On SIGTERM (taskkill without /F) it releases and deletes the lockfile and exits 0. However else
@@ -133,6 +133,7 @@ int main(int argc, char **argv)
     term.sa_handler = on_term;
     sigaction(SIGTERM, &term, NULL);
 
+    usleep(500000);
     make_dirs(dir);
     snprintf(lockfile, sizeof lockfile, "%s/lockfile", dir);
     close(open(lockfile, O_WRONLY | O_CREAT, 0644));

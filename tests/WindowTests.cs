@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Xunit;
 
 namespace SecureSessionHelper.Tests;
@@ -44,6 +45,20 @@ public class WindowTests
     }
 
     [Fact]
+    public void OpensSentTogetherAreAllRecordedOnProfilesOfTheirOwn()
+    {
+        using var host = new Host();
+        var urls = Enumerable.Range(1, 4).Select(n => "https://a.example/" + n).ToArray();
+        foreach (var url in urls)
+            host.Write(JsonSerializer.SerializeToUtf8Bytes(new { action = "open", url, portal = "https://a.example/" }));
+        var sessions = urls.Select(_ => (string)host.Reply()["session"]!).ToArray();
+        // Each window is recorded before its browser holds the lockfile.
+        var pool = Path.Combine(host.Base, "profiles");
+        Host.Until(() => Directory.Exists(pool) && Directory.GetFiles(pool, "lockfile", SearchOption.AllDirectories).Length == 4);
+        Assert.Equal(sessions.Order(), host.Sessions().Order());
+    }
+
+    [Fact]
     public void OpenRefusesOtherSchemesAndAMissingBrowser()
     {
         using var host = new Host(browsers: false);
@@ -65,11 +80,15 @@ public class WindowTests
         Directory.CreateDirectory(extension);
         File.WriteAllText(Path.Combine(extension, "manifest.json"), "{}");
 
+        // The profile stays taken while the preparing window gives way to the target.
+        Host.Until(() => !host.Browsers().ContainsKey(preparing.Key));
+        var other = Open(host, new { action = "open", url = "https://b.example/", portal = "https://b.example/" });
         Host.Until(() => host.Browsers().Values.Any(cmd => cmd.EndsWith(" https://a.example/app")));
-        var target = Assert.Single(host.Browsers());
+        var target = host.Browsers().Single(browser => browser.Value.EndsWith(" https://a.example/app"));
         Assert.Contains("/profiles/parallel-1 ", target.Value);
         Assert.NotEqual(preparing.Key, target.Key);
-        Assert.Equal(new[] { session }, host.Sessions());
+        Assert.Contains(host.Browsers().Values, cmd => cmd.Contains("/profiles/parallel-2 ") && cmd.EndsWith(" https://b.example/"));
+        Assert.Equal(new[] { session, other }.Order(), host.Sessions().Order());
     }
 
     [Fact]
