@@ -3,8 +3,9 @@
  * helper starts on Linux, where neither Windows browser runs. It is not a browser: it takes
  * --user-data-dir=DIR and the URL (its last argument) and, after half a second of starting up as a
  * browser does, creates DIR and DIR/lockfile and holds the lockfile as Windows holds an open
- * browser's lockfile, by the immutable attribute, so that the file cannot be deleted while it runs. With DISPLAY set it shows a window titled with the URL,
- * with _NET_WM_PID, that takes the input focus once mapped; without it, it only waits.
+ * browser's lockfile, by the immutable attribute, so that the file cannot be deleted while it
+ * runs. With DISPLAY set it shows a window titled with the URL, with _NET_WM_PID, that takes the
+ * input focus once mapped; without it, it only waits.
  *
  * On SIGTERM (taskkill without /F) it releases and deletes the lockfile and exits 0. However else
  * it ends, a detached copy of itself started with "--type=lock" releases the lockfile and leaves
